@@ -1,5 +1,11 @@
 namespace ZallaNor.Instalador;
 
+/// <summary>Los dos programas a los que sirve el instalador.</summary>
+public enum Producto { ArcGis, Qgis }
+
+/// <summary>Lo que salió de instalar o quitar. El nombre va tal cual a resultado.txt.</summary>
+public enum Resultado { Instalado, Actualizado, AlDia, HayUnaMasNueva, CierraElPrograma, NoEstaba, Quitado }
+
 /// <summary>
 /// ArcGIS Pro instalado.
 /// </summary>

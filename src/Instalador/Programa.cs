@@ -216,7 +216,7 @@ namespace ZallaNor.Instalador
                     documentos: Path.Combine(carpeta, "Documentos"),
                     appData: Path.Combine(carpeta, "AppData"),
                     localAppData: Path.Combine(carpeta, "Local"),
-                    programas64: new[] { programas },
+                    programFiles: new[] { programas },
                     osgeo4w: new[] { Path.Combine(carpeta, "OSGeo4W") }),
                 Ficha = ficha,
                 ArcGis = Instalacion.BuscarArcGis(
