@@ -91,6 +91,15 @@ namespace ZallaNor.Instalador.Tests
             Assert.Equal(Resultado.NoEstaba, r.Resultado);
             Assert.StartsWith("default: ", Assert.Single(r.Problemas));
             Assert.Empty(Directory.GetFileSystemEntries(fuera));
+
+            // Ni una versión pedida cuya carpeta es un enlace, ni una raíz de QGIS enlazada.
+            m.Enlace("AppData/QGIS/QGIS4", fuera);
+            Assert.Equal(Resultado.NoEstaba, Instalacion.InstalarQgis(entorno.Rutas, Maquina.CargaQgis(), new[] { 4 }).Resultado);
+            using var otra = new Maquina();
+            otra.Carpeta("AppData");
+            otra.Enlace("AppData/QGIS", fuera);
+            Assert.Equal(Resultado.NoEstaba, Instalacion.InstalarQgis(otra.Entorno(Ficha.Qgis).Rutas, Maquina.CargaQgis(), new[] { 3 }).Resultado);
+            Assert.Empty(Directory.GetFileSystemEntries(fuera));
         }
     }
 }

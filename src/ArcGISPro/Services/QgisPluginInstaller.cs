@@ -139,8 +139,10 @@ namespace ZallaNor.ArcGISPro.Services
 
             // Folders found on disk come first, in the order the file system returns them;
             // requested versions not seen on disk follow in ascending order.
-            if (Directory.Exists(qgisRoot) && !IsLink(qgisRoot))
+            if (Directory.Exists(qgisRoot))
             {
+                // A linked root yields nothing, requested versions included.
+                if (IsLink(qgisRoot)) yield break;
                 foreach (string folder in Directory.GetDirectories(qgisRoot, "QGIS*"))
                 {
                     string name = Path.GetFileName(folder);
@@ -152,10 +154,11 @@ namespace ZallaNor.ArcGISPro.Services
                         int.TryParse(name.Substring(4), out int major)
                         && major >= 3
                         && name.Length <= 7
-                        && !IsLink(folder)
                     )
                     {
+                        // A linked version folder counts as seen, so it is not yielded again below.
                         seen.Add(major);
+                        if (IsLink(folder)) continue;
                         // CreateProfile is true only for folders whose version was also requested.
                         yield return new Root(folder, major, majors.Contains(major));
                     }
@@ -268,19 +271,19 @@ namespace ZallaNor.ArcGISPro.Services
                 {
                     // The old folder is restored only when one existed, and the original exception
                     // is then rethrown; if the restore itself fails, its exception propagates
-                    // instead.
+                    // instead and the old folder is kept aside.
                     Retry(() => Directory.Move(old, target));
                     throw;
                 }
             }
             finally
             {
-                // Both temporary folders are removed whatever happened: after a successful swap
-                // fresh no longer exists and old holds the previous version. TryDelete swallows
+                // The new copy's temporary folder is removed whatever happened. TryDelete swallows
                 // any failure here.
                 TryDelete(fresh);
-                TryDelete(old);
             }
+            // After a successful swap old holds the previous version, which is no longer needed.
+            TryDelete(old);
             return existed ? Outcome.Updated : Outcome.Installed;
         }
 
