@@ -615,8 +615,9 @@ namespace ZallaNor.Instalador {
             imagen.Render(fe);
             var codificado = new PngBitmapEncoder();
             codificado.Frames.Add(BitmapFrame.Create(imagen));
-            // File.Create needs the folder to exist, so the folder is created first.
-            Directory.CreateDirectory(Path.GetDirectoryName(png));
+            // File.Create needs the folder to exist, so the folder is created first; a plain file
+            // name means the current folder.
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(png)));
             using (Stream s = File.Create(png)) codificado.Save(s);
         }
 
