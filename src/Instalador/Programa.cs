@@ -6,6 +6,7 @@
  * programs. Carga reads embedded payloads into memory and reports the installer's own version.
  */
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -142,15 +143,15 @@ namespace ZallaNor.Instalador
         /// These are functions rather than values, so in the real environment each call looks at
         /// the processes running at that moment.
         /// </summary>
-        public System.Func<bool> ArcGisAbierto { get; private set; } = () => false;
-        public System.Func<bool> QgisAbierto { get; private set; } = () => false;
+        public Func<bool> ArcGisAbierto { get; private set; } = () => false;
+        public Func<bool> QgisAbierto { get; private set; } = () => false;
 
         /// <summary>El equipo de verdad: las rutas del sistema, el ArcGIS Pro registrado y si ArcGIS Pro o QGIS están abiertos.</summary>
         public static Entorno DelSistema(Ficha ficha)
         {
             // Candidates come from the 64-bit and then the 32-bit registry view, machine before
             // user, and BuscarArcGis takes the first one that qualifies in that order.
-            var rutasQgis = new System.Collections.Generic.List<System.Collections.Generic.KeyValuePair<string, string?>>();
+            var candidatos = new List<KeyValuePair<string, string?>>();
             foreach (var vista in new[] { RegistryView.Registry64, RegistryView.Registry32 })
             {
                 foreach (var colmena in new[] { RegistryHive.LocalMachine, RegistryHive.CurrentUser })
@@ -168,7 +169,7 @@ namespace ZallaNor.Instalador
                             // version stays null and BuscarArcGis reads it from the executable
                             // instead.
                             var version = (clave!.GetValue("RealVersion") ?? clave.GetValue("Version")) as string;
-                            rutasQgis.Add(new System.Collections.Generic.KeyValuePair<string, string?>(carpeta, version));
+                            candidatos.Add(new KeyValuePair<string, string?>(carpeta, version));
                         }
                     }
                     catch (Exception ex) when (ex is UnauthorizedAccessException || ex is System.Security.SecurityException || ex is IOException)
@@ -179,7 +180,7 @@ namespace ZallaNor.Instalador
 
             // The default Program Files location is tried last with no version, so it only counts
             // when the executable's file version parses.
-            rutasQgis.Add(new System.Collections.Generic.KeyValuePair<string, string?>(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "ArcGIS", "Pro"), null));
+            candidatos.Add(new KeyValuePair<string, string?>(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "ArcGIS", "Pro"), null));
 
             return new Entorno
             {
@@ -187,7 +188,7 @@ namespace ZallaNor.Instalador
                 Ficha = ficha,
                 ClaveRegistro = ficha.ClaveDesinstalar,
                 ArcGis = Instalacion.BuscarArcGis(
-                    rutasQgis,
+                    candidatos,
                     exe => System.Diagnostics.FileVersionInfo.GetVersionInfo(exe).FileVersion),
                 ArcGisAbierto = () => System.Diagnostics.Process.GetProcessesByName("ArcGISPro").Length > 0,
                 QgisAbierto = () => new[] { "qgis-bin", "qgis-ltr-bin", "qgis-qt6-bin", "qgis" }
@@ -220,7 +221,7 @@ namespace ZallaNor.Instalador
                     osgeo4w: new[] { Path.Combine(carpeta, "OSGeo4W") }),
                 Ficha = ficha,
                 ArcGis = Instalacion.BuscarArcGis(
-                    new[] { new System.Collections.Generic.KeyValuePair<string, string?>(arcgis, File.Exists(version) ? File.ReadAllText(version).Trim() : null) }),
+                    new[] { new KeyValuePair<string, string?>(arcgis, File.Exists(version) ? File.ReadAllText(version).Trim() : null) }),
                 ArcGisAbierto = () => abierto,
                 QgisAbierto = () => abierto,
                 ClaveRegistro = "Software\\ZallaNor\\PruebaInstalador\\" + Path.GetFileName(carpeta.TrimEnd('\\')) + "\\" + ficha.Carpeta,
