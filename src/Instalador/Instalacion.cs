@@ -168,7 +168,7 @@ namespace ZallaNor.Instalador
             {
                 // leaveOpen keeps the caller's stream open, so disposing it stays the caller's
                 // job.
-                using var zip = new System.IO.Compression.ZipArchive(paquete, System.IO.Compression.ZipArchiveMode.Read, leaveOpen: true);
+                using var zip = new ZipArchive(paquete, ZipArchiveMode.Read, leaveOpen: true);
                 // Exactly one Config.daml must sit at the archive root, since none or several
                 // would leave the manifest ambiguous. Its uncompressed length is capped at 512 KiB
                 // before any XML is read.
@@ -176,14 +176,14 @@ namespace ZallaNor.Instalador
                 if (daml.Length != 1 || daml[0].Length > 512 * 1024)
                     return null;
 
-                System.Xml.Linq.XDocument daml0;
+                System.Xml.Linq.XDocument manifiesto;
                 // DTD processing is prohibited and no resolver is set, so the manifest cannot pull
                 // in external resources or expand entity definitions.
                 using (var leido = daml[0].Open())
                 using (var reader = System.Xml.XmlReader.Create(leido, new System.Xml.XmlReaderSettings { DtdProcessing = System.Xml.DtdProcessing.Prohibit, XmlResolver = null }))
-                    daml0 = System.Xml.Linq.XDocument.Load(reader);
+                    manifiesto = System.Xml.Linq.XDocument.Load(reader);
 
-                var raiz = daml0.Root;
+                var raiz = manifiesto.Root;
                 // AddInInfo is matched by local name among the root's direct children, so the
                 // manifest's XML namespace does not matter.
                 var addin = raiz?.Elements().FirstOrDefault(x => x.Name.LocalName == "AddInInfo");
@@ -191,20 +191,20 @@ namespace ZallaNor.Instalador
                     return null;
 
                 var id = (string?)addin.Attribute("id") ?? "";
-            var texto = (string?)addin.Attribute("version") ?? "";
-            // The id is compared to AddinId without regard to case, so any other add-in is
-            // rejected even if it is a valid one.
-            if (!id.Equals(AddinId, StringComparison.OrdinalIgnoreCase) || !Version.TryParse(texto, out var version))
-                return null;
+                var texto = (string?)addin.Attribute("version") ?? "";
+                // The id is compared to AddinId without regard to case, so any other add-in is
+                // rejected even if it is a valid one.
+                if (!id.Equals(AddinId, StringComparison.OrdinalIgnoreCase) || !Version.TryParse(texto, out var version))
+                    return null;
 
-            // El manifiesto tiene que nombrar el .dll que va en el paquete, y el .dll tiene que estar. Si no, ArcGIS Pro no lo
-            // puede cargar.
-            if ((string?)raiz.Attribute("defaultAssembly") != $"ZallaNor.ArcGISPro.v{texto}.dll")
-                return null;
-            // The version text is used exactly as written. For version "1.2.0", the root must name
-            // ZallaNor.ArcGISPro.v1.2.0.dll and the entry Install/ZallaNor.ArcGISPro.v1.2.0.dll
-            // must exist.
-            return zip.Entries.Any(e => e.FullName == $"Install/ZallaNor.ArcGISPro.v{texto}.dll") ? version : null;
+                // El manifiesto tiene que nombrar el .dll que va en el paquete, y el .dll tiene que estar. Si no, ArcGIS Pro no lo
+                // puede cargar.
+                if ((string?)raiz.Attribute("defaultAssembly") != $"ZallaNor.ArcGISPro.v{texto}.dll")
+                    return null;
+                // The version text is used exactly as written. For version "1.2.0", the root must name
+                // ZallaNor.ArcGISPro.v1.2.0.dll and the entry Install/ZallaNor.ArcGISPro.v1.2.0.dll
+                // must exist.
+                return zip.Entries.Any(e => e.FullName == $"Install/ZallaNor.ArcGISPro.v{texto}.dll") ? version : null;
             }
             catch (System.Xml.XmlException)
             {
@@ -216,7 +216,7 @@ namespace ZallaNor.Instalador
             {
                 return null;
             }
-            catch (System.IO.InvalidDataException)
+            catch (InvalidDataException)
             {
                 return null;
             }
@@ -453,8 +453,8 @@ namespace ZallaNor.Instalador
             // the destination name cannot pass the containment check.
             var raizDestino = Path.GetFullPath(destino).TrimEnd(Path.DirectorySeparatorChar);
             var prefijo = raizDestino + Path.DirectorySeparatorChar;
-            using var zip = new System.IO.Compression.ZipArchive(
-                new MemoryStream(zipQgis, writable: false), System.IO.Compression.ZipArchiveMode.Read);
+            using var zip = new ZipArchive(
+                new MemoryStream(zipQgis, writable: false), ZipArchiveMode.Read);
             const string carpeta = "zallanor/";
             var extraidos = 0;
             foreach (var entrada in zip.Entries)
@@ -601,7 +601,7 @@ namespace ZallaNor.Instalador
 
         public static string Sha256(byte[] datos)
         {
-            using var sha = System.Security.Cryptography.SHA256.Create();
+            using var sha = SHA256.Create();
             // Produces 64 upper-case hex characters. Both sides of every comparison in this class
             // come from this method, so the case always matches.
             return BitConverter.ToString(sha.ComputeHash(datos)).Replace("-", "");
