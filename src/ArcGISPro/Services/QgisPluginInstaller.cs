@@ -391,10 +391,10 @@ namespace ZallaNor.ArcGISPro.Services
                     string name = Path.GetFileName(folder);
                     // A name such as QGIS 3.34.1 is read as the digits between position 5 and the
                     // first dot after it, giving 3; a name with no dot there is skipped.
-                    int space = name.IndexOf('.', 5);
+                    int dot = name.IndexOf('.', 5);
                     if (
-                        space >= 0
-                        && int.TryParse(name.Substring(5, space - 5), out int major)
+                        dot >= 0
+                        && int.TryParse(name.Substring(5, dot - 5), out int major)
                         && major >= 3
                     )
                     {
