@@ -245,7 +245,7 @@ namespace ZallaNor.Instalador {
         private string NombreQgis() {
             return _equipo.Qgis.Count == 0 ? "QGIS"
                 : _equipo.Qgis.Count == 1 ? _equipo.Qgis[0]
-                : string.Join(" y ", _equipo.Qgis.ToArray());
+                : string.Join(" y ", _equipo.Qgis);
         }
 
         /// <summary>
@@ -489,7 +489,7 @@ namespace ZallaNor.Instalador {
         private static void AnadirProblemas(Tarjeta t, ResultadoQgis r) {
             // For example, problems "a" and "b" turn a detail of "X" into "X Avisos: a b".
             if (r == null || r.Problemas.Count == 0) return;
-            t.Detalle.Text += " Avisos: " + string.Join(" ", r.Problemas.ToArray());
+            t.Detalle.Text += " Avisos: " + string.Join(" ", r.Problemas);
         }
 
         /// <summary>
